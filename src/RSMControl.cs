@@ -147,7 +147,7 @@ namespace NGScannerCommunication
 			discoveryProgressEventDelegate = new DiscoverScannersProgressChangedEventHandler(RSMCommDiscoverScannersProgressChanged);
 			getConfigurationsProgressEventDelegate = new RsmProgressChangedEventHandler(RSMCommGetConfigurationsProgressChanged);
 			storeConfigurationProgressEventDelegate = new RsmProgressChangedEventHandler(RSMCommStoreAttributesProgressChanged);
-			updateFirmwareProgressEventDelegate = new UpdateFirmwareProgressChangedEventHandler(RSMCommUpdateFirmwareProgressChanged);
+			updateFirmwareProgressEventDelegate = new NGCommRSM.UpdateFirmwareProgressChangedEventHandler(RSMCommUpdateFirmwareProgressChanged);
 			activateNewFirmwareProgressEventDelegate = new RsmProgressChangedEventHandler(RSMCommActivateNewFirmwareProgressChanged);
 			barcodeDataEventDelegate = new BarcodeDataEventHandler(RSMCommBarcodeDataEvent);
 			scannerNotificationEventDelegate = new ScannerNotificationEventHandler(RSMCommScannerNotificationChanged);
@@ -1245,9 +1245,8 @@ namespace NGScannerCommunication
 				day = Int16.Parse(dd);
 				year = Int16.Parse(yy);
 
-				// Two-digit years above 80 map to the 1900s and years below 80 to the 2000s. A
-				// year of exactly 80 fits neither branch and stays 80.
-				if (year > 80)
+				// Two-digit years from 80 map to the 1900s and years below 80 to the 2000s.
+				if (year >= 80)
 				{
 					year = 1900 + year;
 				}
@@ -2721,8 +2720,8 @@ namespace NGScannerCommunication
 				{
 					if (callData.ProgressEventNotifier != null)
 					{
-						callData.ProgressEventNotifier.Set();
 						callData.CompletedEventArg = e;
+						callData.ProgressEventNotifier.Set();
 						callData.CompletedEventNotifier.Set();
 					}
 				}
@@ -2931,7 +2930,7 @@ namespace NGScannerCommunication
 			}
 		}
 
-		private static void RSMCommUpdateFirmwareProgressChanged(object sender, UpdateFirmwareProgressChangedEventArgs e)
+		private static void RSMCommUpdateFirmwareProgressChanged(object sender, NGCommRSM.UpdateFirmwareProgressChangedEventArgs e)
 		{
 			RSMAsyncCallData callData;
 
@@ -3109,16 +3108,16 @@ namespace NGScannerCommunication
 				}
 
 				// Only one progress event will be present at any given call.
-				UpdateFirmwareProgressChangedEventArgs args = null;
+				NGCommRSM.UpdateFirmwareProgressChangedEventArgs args = null;
 				object eventArg;
 
 				lock (callData.SyncObject)
 				{
 					if (callData.RemoveFirstProgEventArg(out eventArg))
 					{
-						if (eventArg is UpdateFirmwareProgressChangedEventArgs)
+						if (eventArg is NGCommRSM.UpdateFirmwareProgressChangedEventArgs)
 						{
-							args = (UpdateFirmwareProgressChangedEventArgs)eventArg;
+							args = (NGCommRSM.UpdateFirmwareProgressChangedEventArgs)eventArg;
 						}
 					}
 					else if (callData.CompletedEventArg != null)

@@ -344,9 +344,9 @@ namespace NGScannerCommunication
                     }
                 }
 
-                // When configString ends up usable, it is replaced on success by the scanner's
+                // When configString ends up non-empty, it is replaced on success by the scanner's
                 // reported values, which is why it is passed by ref.
-                if (configString != null)
+                if (!string.IsNullOrEmpty(configString))
                 {
                     List<ParamSendValue> paramSendValueList;
                     ConstructParamSendValueList(configString, out paramSendValueList);

@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+using NGSolutionGlobals;
+using Xunit;
+
+namespace NGScannerCommunication.Tests
+{
+    public class LoggerAndDataTypeTests
+    {
+        private const string DebugKey = @"SOFTWARE\Debug\NGScannerCommunication.dll";
+        private static readonly string LogPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\123Scan2\\Logs\\ScnrComm.log";
+
+        [Fact]
+        public void GetDataTypeNamesKnownCodesAndGivesEmptyForGaps()
+        {
+            Assert.Equal("Code 128", BarcodeDataTypes.GetDataType(3));
+            Assert.Equal("HID Data", BarcodeDataTypes.GetDataType(-1));
+            Assert.Equal(string.Empty, BarcodeDataTypes.GetDataType(42));
+        }
+
+        [Fact]
+        public void RegistryLevelSwitchesTheDebugLogOn()
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(DebugKey))
+            {
+                key.SetValue("level", "3");
+            }
+            AppDomain domain = AppDomain.CreateDomain("logger", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(OpenEmptyPort);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(DebugKey, true))
+                {
+                    key.DeleteValue("level");
+                }
+            }
+
+            using (StreamReader reader = new StreamReader(new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                Assert.Contains("GetScanner COM Port = 97, Status = FailedToOpenDevice", reader.ReadToEnd());
+            }
+        }
+
+        /// <summary>
+        /// Runs in its own AppDomain, so the logger reads the registry afresh.
+        /// </summary>
+        private static void OpenEmptyPort()
+        {
+            SPCIScanner scanner;
+            SPCIControl.Instance().GetScanner(97, out scanner);
+        }
+    }
+}
