@@ -316,6 +316,7 @@ namespace NGScannerCommunication
 			autoImageScannerID = 0;
 
 			RSMAsyncCallData callData = new RSMAsyncCallData(userState);
+			callData.ProgressEventNotifier = new AutoResetEvent(false);
 			callData.CompletedEventNotifier = new AutoResetEvent(false);
 			callDataCollection.AddValue(callData);
 			rsmCommMgr.UnregisterHostsCompleted += methodCompletedEventDelegate;

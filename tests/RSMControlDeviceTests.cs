@@ -449,8 +449,9 @@ namespace NGScannerCommunication.Tests
             string version, result = listed.Wait(5000) ? string.Empty : "not listed, ";
             result += control.GetRSMDriverProviderVersion(Remote, out version) + ", cleaned up: ";
 
+            Stopwatch watch = Stopwatch.StartNew();
             control.Cleanup();
-            result += RsmCommunicationManager.Instance().GetRSMDriverProviderVersion(Remote, out version);
+            result += (watch.ElapsedMilliseconds < 2000 ? string.Empty : "waited out, ") + RsmCommunicationManager.Instance().GetRSMDriverProviderVersion(Remote, out version);
             try
             {
                 RSMControl.Instance(remote).GetRSMDriverProviderVersion(IPAddress.Loopback, out version);
