@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Microsoft.Win32;
 using NGSolutionGlobals;
 using Xunit;
@@ -9,7 +10,6 @@ namespace NGScannerCommunication.Tests
     public class LoggerAndDataTypeTests
     {
         private const string DebugKey = @"SOFTWARE\Debug\NGScannerCommunication.dll";
-        private static readonly string LogPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\123Scan2\\Logs\\ScnrComm.log";
 
         [Fact]
         public void GetDataTypeNamesKnownCodesAndGivesEmptyForGaps()
@@ -40,7 +40,9 @@ namespace NGScannerCommunication.Tests
                 }
             }
 
-            using (StreamReader reader = new StreamReader(new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            string logPath = (string)typeof(RSMControl).Assembly.GetType("NGScannerCommunication.Logger")
+                .GetField("DEFAULT_LOG_FILEPATH", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            using (StreamReader reader = new StreamReader(new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 Assert.Contains("GetScanner COM Port = 97, Status = FailedToOpenDevice", reader.ReadToEnd());
             }

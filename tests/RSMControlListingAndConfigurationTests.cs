@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 using NGCommRSM;
@@ -573,7 +574,7 @@ namespace NGScannerCommunication.Tests
 
         private static string[] AssetRows(string serial)
         {
-            string path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\123Scan2\Logs\Log of attached scanners.csv";
+            string path = (string)typeof(RSMControl).GetField("LOG_OF_SCANNERS_PATH", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 return reader.ReadToEnd().Split('\n').Where(l => l.Contains("," + serial + ",")).ToArray();
