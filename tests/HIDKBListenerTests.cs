@@ -85,12 +85,19 @@ namespace NGScannerCommunication.Tests
             RSMScanner scanner = control.GetLocalScanners().Single(s => s.SerialNumber == serial);
 
             var found = new List<RSMScanner[]>();
-            RSMScannerDiscoveryEventHandler onFound = (s, e) => found.Add(e.Scanners);
+            var signal = new SemaphoreSlim(0);
+            RSMScannerDiscoveryEventHandler onFound = (s, e) =>
+            {
+                found.Add(e.Scanners);
+                signal.Release();
+            };
             control.ScannersFound += onFound;
             try
             {
                 control.DataViewSelectedScanner = scanner;
                 Assert.Equal(RSMStatus.Succeeded, control.SwitchHostMode(scanner, GlobalEnumerations.ScannerCommunicationMode.DATA_USB_HID));
+                // It comes back as a keyboard: reported alone, then in the (empty) combined event.
+                Assert.True(signal.Wait(5000) && signal.Wait(5000));
 
                 Assert.Same(scanner, found.Single(f => f.Length > 0).Single());
                 Assert.Equal(GlobalEnumerations.ScannerCommunicationMode.DATA_USB_HID, scanner.ScannerType);

@@ -128,23 +128,27 @@ namespace NGScannerCommunication.Tests
                 // Already OPOS: nothing is done.
                 Assert.Equal(RSMStatus.Default, control.SwitchHostMode(scanner, Mode.DATA_USB_OPOS));
 
-                Assert.Equal(RSMStatus.Succeeded, control.SwitchHostMode(scanner, Mode.DATA_USB_HID));
+                Assert.Equal(Mode.DATA_USB_HID, Switch(scanner, Mode.DATA_USB_HID).ScannerType);
                 Assert.Equal("USBHIDKB", device.ScannerType);
                 Assert.Equal(Mode.DATA_USB_HID, scanner.ScannerType);
 
-                Assert.Equal(RSMStatus.Succeeded, control.SwitchHostMode(scanner, Mode.DATA_USB_SNAPI));
+                // Straight from HID to image: the scanner comes back in SNAPI and is put into image mode.
+                Assert.Equal(Mode.IMAGE_USB_SNAPI, Switch(scanner, Mode.IMAGE_USB_SNAPI).ScannerType);
                 Assert.Equal("SNAPI", device.ScannerType);
-
-                Assert.Equal(RSMStatus.Succeeded, control.SwitchHostMode(scanner, Mode.IMAGE_USB_SNAPI));
                 Assert.True(device.ImageMode);
-                Assert.Equal(Mode.IMAGE_USB_SNAPI, scanner.ScannerType);
 
                 Assert.Equal(RSMStatus.Succeeded, control.SwitchHostMode(scanner, Mode.DATA_USB_SNAPI));
                 Assert.False(device.ImageMode);
                 Assert.Equal(Mode.DATA_USB_SNAPI, scanner.ScannerType);
 
-                Assert.Equal(RSMStatus.Succeeded, control.SwitchHostMode(scanner, Mode.DATA_USB_OPOS));
+                // Already SNAPI: only the image sub-mode changes, with no re-enumeration.
+                Assert.Equal(RSMStatus.Succeeded, control.SwitchHostMode(scanner, Mode.IMAGE_USB_SNAPI));
+                Assert.True(device.ImageMode);
+                Assert.Equal(Mode.IMAGE_USB_SNAPI, scanner.ScannerType);
+
+                Assert.Equal(Mode.DATA_USB_OPOS, Switch(scanner, Mode.DATA_USB_OPOS).ScannerType);
                 Assert.Equal("USBIBMHID", device.ScannerType);
+                Assert.False(device.ImageMode);
             }
             finally
             {
@@ -164,10 +168,10 @@ namespace NGScannerCommunication.Tests
                 Assert.False(control.ResetScannerProtocol(Local(pos)));
                 Assert.Equal("USBIBMHID", pos.ScannerType);
 
-                Assert.True(control.ResetScannerProtocol(Local(hid)));
+                Found(() => Assert.True(control.ResetScannerProtocol(Local(hid))));
                 Assert.Equal("SNAPI", hid.ScannerType);
 
-                control.ResetAllScannerProtocols(new List<RSMScanner> { Local(mp6), Local(imager) });
+                Found(() => control.ResetAllScannerProtocols(new List<RSMScanner> { Local(mp6), Local(imager) }), 2);
                 Assert.Equal("SNAPI", mp6.ScannerType);
                 Assert.Equal("SNAPI", imager.ScannerType);
             }
@@ -210,24 +214,20 @@ namespace NGScannerCommunication.Tests
         {
             Scanner device = new Scanner(IPAddress.Loopback, string.Empty, "DS9208") { ScannerType = "USBIBMHID" };
             Rsm.AttachScanner(device, NoAttributes);
-            var found = new List<RSMScanner[]>();
-            RSMScannerDiscoveryEventHandler onFound = (s, e) => found.Add(e.Scanners);
-            control.ScannersFound += onFound;
             try
             {
                 RSMScanner scanner = control.GetLocalScanners().Single(s => s.Id == device.Id);
                 control.DataViewSelectedScanner = scanner;
-                Assert.Equal(RSMStatus.Succeeded, control.SwitchHostMode(scanner, Mode.DATA_USB_SNAPI));
+                List<RSMScanner[]> found = Found(() => Assert.Equal(RSMStatus.Succeeded, control.SwitchHostMode(scanner, Mode.DATA_USB_SNAPI)), 2);
                 Assert.Same(scanner, found[0].Single());
                 Assert.Empty(found[1]);
                 Assert.Equal("noserial", scanner.Status);
 
-                Assert.True(control.ResetScannerProtocol(scanner));
+                Found(() => Assert.True(control.ResetScannerProtocol(scanner)));
                 Assert.Equal("USBIBMHID", device.ScannerType);
             }
             finally
             {
-                control.ScannersFound -= onFound;
                 control.DataViewSelectedScanner = null;
                 Rsm.DetachScanner(device);
             }
@@ -488,6 +488,41 @@ namespace NGScannerCommunication.Tests
             Rsm.DetachScanner(device);
             device.ScannerType = mode;
             Rsm.AttachScanner(device, NoAttributes);
+        }
+
+        /// <summary>
+        /// Runs a call that re-enumerates scanners and waits (5 s at most for each) for that many
+        /// ScannersFound events, which it answers.
+        /// </summary>
+        private List<RSMScanner[]> Found(Action call, int events = 1)
+        {
+            var found = new List<RSMScanner[]>();
+            var signal = new SemaphoreSlim(0);
+            RSMScannerDiscoveryEventHandler onFound = (s, e) =>
+            {
+                found.Add(e.Scanners);
+                signal.Release();
+            };
+            control.ScannersFound += onFound;
+            try
+            {
+                call();
+                for (int i = 0; i < events; i++)
+                {
+                    Assert.True(signal.Wait(5000));
+                }
+            }
+            finally
+            {
+                control.ScannersFound -= onFound;
+            }
+            return found;
+        }
+
+        /// <summary>Switches the host mode and answers the scanner that ScannersFound reports when it comes back.</summary>
+        private RSMScanner Switch(RSMScanner scanner, Mode mode)
+        {
+            return Found(() => Assert.Equal(RSMStatus.Succeeded, control.SwitchHostMode(scanner, mode)))[0].Single();
         }
 
         private static void Unplug(params Scanner[] devices)

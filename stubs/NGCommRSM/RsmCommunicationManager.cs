@@ -46,6 +46,7 @@ namespace NGCommRSM
         private const string PARAMETER_MESSAGE = "Invalid Parameter";
         private const int FIRMWARE_STEPS = 10;
         private const int FIRMWARE_STEP_PAUSE = 30;
+        private const int REENUMERATION_PAUSE = 300;
 
         private static readonly object instanceLock = new object();
         private static RsmCommunicationManager instance;
@@ -329,8 +330,10 @@ namespace NGCommRSM
         }
 
         /// <summary>
-        /// Re-enumerates the scanner in "USBHIDKB", "USBIBMHID" or "SNAPI": ScannerLost, then
-        /// ScannerFound (same Id) on the calling thread; auto switching applies as it comes up.
+        /// Accepts a switch to "USBHIDKB", "USBIBMHID" or "SNAPI" and returns; like a USB
+        /// re-enumeration, a background thread then, after a short pause, raises ScannerLost,
+        /// changes the mode and raises ScannerFound (same Id), unless the scanner was detached
+        /// meanwhile. Auto switching applies as it comes up.
         /// </summary>
         public bool SwitchHostMode(IScanner scanner, string mode)
         {
@@ -346,16 +349,36 @@ namespace NGCommRSM
                 }
             }
 
-            RaiseDiscovery(ScannerLost, device.Scanner);
-
-            lock (stateLock)
+            Thread thread = new Thread(() =>
             {
-                device.Scanner.ScannerType = mode;
-                device.Scanner.ImageMode = false;
-                ApplyAutoSwitching(device.Scanner);
-            }
+                Thread.Sleep(REENUMERATION_PAUSE);
 
-            RaiseDiscovery(ScannerFound, device.Scanner);
+                lock (stateLock)
+                {
+                    if (!devices.Contains(device))
+                    {
+                        return;
+                    }
+                }
+
+                RaiseDiscovery(ScannerLost, device.Scanner);
+
+                lock (stateLock)
+                {
+                    if (!devices.Contains(device))
+                    {
+                        return;
+                    }
+
+                    device.Scanner.ScannerType = mode;
+                    device.Scanner.ImageMode = false;
+                    ApplyAutoSwitching(device.Scanner);
+                }
+
+                RaiseDiscovery(ScannerFound, device.Scanner);
+            });
+            thread.IsBackground = true;
+            thread.Start();
             return true;
         }
 
