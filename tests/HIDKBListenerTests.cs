@@ -84,28 +84,18 @@ namespace NGScannerCommunication.Tests
             RsmCommunicationManager.Instance().AttachScanner(attached, "<attrib_list></attrib_list>");
             RSMScanner scanner = control.GetLocalScanners().Single(s => s.SerialNumber == serial);
 
-            var found = new List<RSMScanner[]>();
-            var signal = new SemaphoreSlim(0);
-            RSMScannerDiscoveryEventHandler onFound = (s, e) =>
-            {
-                found.Add(e.Scanners);
-                signal.Release();
-            };
-            control.ScannersFound += onFound;
             try
             {
                 control.DataViewSelectedScanner = scanner;
-                Assert.Equal(RSMStatus.Succeeded, control.SwitchHostMode(scanner, GlobalEnumerations.ScannerCommunicationMode.DATA_USB_HID));
                 // It comes back as a keyboard: reported alone, then in the (empty) combined event.
-                Assert.True(signal.Wait(5000) && signal.Wait(5000));
-
+                List<RSMScanner[]> found = RSMControlDeviceTests.Found(control, () => Assert.Equal(RSMStatus.Succeeded,
+                    control.SwitchHostMode(scanner, GlobalEnumerations.ScannerCommunicationMode.DATA_USB_HID)), 2);
                 Assert.Same(scanner, found.Single(f => f.Length > 0).Single());
                 Assert.Equal(GlobalEnumerations.ScannerCommunicationMode.DATA_USB_HID, scanner.ScannerType);
                 Assert.True(HIDKBListener.Instance().Registered);
             }
             finally
             {
-                control.ScannersFound -= onFound;
                 control.DataViewSelectedScanner = null;
                 RsmCommunicationManager.Instance().DetachScanner(attached);
             }

@@ -168,10 +168,10 @@ namespace NGScannerCommunication.Tests
                 Assert.False(control.ResetScannerProtocol(Local(pos)));
                 Assert.Equal("USBIBMHID", pos.ScannerType);
 
-                Found(() => Assert.True(control.ResetScannerProtocol(Local(hid))));
+                Found(control, () => Assert.True(control.ResetScannerProtocol(Local(hid))));
                 Assert.Equal("SNAPI", hid.ScannerType);
 
-                Found(() => control.ResetAllScannerProtocols(new List<RSMScanner> { Local(mp6), Local(imager) }), 2);
+                Found(control, () => control.ResetAllScannerProtocols(new List<RSMScanner> { Local(mp6), Local(imager) }), 2);
                 Assert.Equal("SNAPI", mp6.ScannerType);
                 Assert.Equal("SNAPI", imager.ScannerType);
             }
@@ -218,12 +218,12 @@ namespace NGScannerCommunication.Tests
             {
                 RSMScanner scanner = control.GetLocalScanners().Single(s => s.Id == device.Id);
                 control.DataViewSelectedScanner = scanner;
-                List<RSMScanner[]> found = Found(() => Assert.Equal(RSMStatus.Succeeded, control.SwitchHostMode(scanner, Mode.DATA_USB_SNAPI)), 2);
+                List<RSMScanner[]> found = Found(control, () => Assert.Equal(RSMStatus.Succeeded, control.SwitchHostMode(scanner, Mode.DATA_USB_SNAPI)), 2);
                 Assert.Same(scanner, found[0].Single());
                 Assert.Empty(found[1]);
                 Assert.Equal("noserial", scanner.Status);
 
-                Found(() => Assert.True(control.ResetScannerProtocol(scanner)));
+                Found(control, () => Assert.True(control.ResetScannerProtocol(scanner)));
                 Assert.Equal("USBIBMHID", device.ScannerType);
             }
             finally
@@ -494,7 +494,7 @@ namespace NGScannerCommunication.Tests
         /// Runs a call that re-enumerates scanners and waits (5 s at most for each) for that many
         /// ScannersFound events, which it answers.
         /// </summary>
-        private List<RSMScanner[]> Found(Action call, int events = 1)
+        internal static List<RSMScanner[]> Found(RSMControl control, Action call, int events = 1)
         {
             var found = new List<RSMScanner[]>();
             var signal = new SemaphoreSlim(0);
@@ -522,7 +522,7 @@ namespace NGScannerCommunication.Tests
         /// <summary>Switches the host mode and answers the scanner that ScannersFound reports when it comes back.</summary>
         private RSMScanner Switch(RSMScanner scanner, Mode mode)
         {
-            return Found(() => Assert.Equal(RSMStatus.Succeeded, control.SwitchHostMode(scanner, mode)))[0].Single();
+            return Found(control, () => Assert.Equal(RSMStatus.Succeeded, control.SwitchHostMode(scanner, mode)))[0].Single();
         }
 
         private static void Unplug(params Scanner[] devices)
