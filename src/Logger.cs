@@ -64,8 +64,8 @@ namespace NGScannerCommunication
             {
                 return false;
             }
-            // The cast throws if the registry value is not a string, for example a DWORD.
-            if (!Int32.TryParse((String)result, out level))
+            // A string value and a DWORD value both give their number here.
+            if (!Int32.TryParse(result.ToString(), out level))
             {
                 return false;
             }

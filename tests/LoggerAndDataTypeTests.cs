@@ -22,29 +22,37 @@ namespace NGScannerCommunication.Tests
         [Fact]
         public void RegistryLevelSwitchesTheDebugLogOn()
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(DebugKey))
-            {
-                key.SetValue("level", "3");
-            }
-            AppDomain domain = AppDomain.CreateDomain("logger", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                domain.DoCallBack(OpenEmptyPort);
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(DebugKey, true))
-                {
-                    key.DeleteValue("level");
-                }
-            }
-
             string logPath = (string)typeof(RSMControl).Assembly.GetType("NGScannerCommunication.Logger")
                 .GetField("DEFAULT_LOG_FILEPATH", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            using (StreamReader reader = new StreamReader(new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            // The level may be stored as a string or as a DWORD.
+            foreach (object level in new object[] { "3", 3 })
             {
-                Assert.Contains("GetScanner COM Port = 97, Status = FailedToOpenDevice", reader.ReadToEnd());
+                if (File.Exists(logPath))
+                {
+                    File.Delete(logPath);
+                }
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(DebugKey))
+                {
+                    key.SetValue("level", level);
+                }
+                AppDomain domain = AppDomain.CreateDomain("logger", null, AppDomain.CurrentDomain.SetupInformation);
+                try
+                {
+                    domain.DoCallBack(OpenEmptyPort);
+                }
+                finally
+                {
+                    AppDomain.Unload(domain);
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(DebugKey, true))
+                    {
+                        key.DeleteValue("level");
+                    }
+                }
+
+                using (StreamReader reader = new StreamReader(new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    Assert.Contains("GetScanner COM Port = 97, Status = FailedToOpenDevice", reader.ReadToEnd());
+                }
             }
         }
 
