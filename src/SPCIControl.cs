@@ -349,10 +349,11 @@ namespace NGScannerCommunication
                 if (!string.IsNullOrEmpty(configString))
                 {
                     List<ParamSendValue> paramSendValueList;
-                    ConstructParamSendValueList(configString, out paramSendValueList);
+                    bool parsed = ConstructParamSendValueList(configString, out paramSendValueList);
 
+                    // A configuration that does not parse is not sent at all.
                     Dictionary<ushort, ParamSendValue> updatedParamValues;
-                    if (spciTrans.SetParameters(context, paramSendValueList, isPersistent, out updatedParamValues))
+                    if (parsed && spciTrans.SetParameters(context, paramSendValueList, isPersistent, out updatedParamValues))
                     {
                         configString = ConstructXmlAttributeData(updatedParamValues);
 
@@ -434,7 +435,10 @@ namespace NGScannerCommunication
             {
                 // The entry is stored before the thread starts, so the worker's removal at the end
                 // always comes after this insertion.
-                asyncCallDataCollection[scanner] = asyncCallData;
+                lock (asyncCallDataCollection)
+                {
+                    asyncCallDataCollection[scanner] = asyncCallData;
+                }
                 workerThread.Start(asyncCallData);
 
                 return true;
@@ -888,6 +892,10 @@ namespace NGScannerCommunication
                 logger.Log(xmlExcp.StackTrace);
                 return false;
             }
+            finally
+            {
+                reader.Close();
+            }
 
             //Sanity Check
             int pos = configString.IndexOf(">");
@@ -937,7 +945,11 @@ namespace NGScannerCommunication
                 if (configString != null)
                 {
                     List<ParamSendValue> paramSendValueList;
-                    instance.ConstructParamSendValueList(configString, out paramSendValueList);
+                    // A configuration that does not parse is not sent at all.
+                    if (!instance.ConstructParamSendValueList(configString, out paramSendValueList))
+                    {
+                        paramSendValueList.Clear();
+                    }
 
                     Dictionary<UInt16, ParamSendValue> updatedParamValues;
                     string groupedConfigString = string.Empty;
@@ -1028,7 +1040,10 @@ namespace NGScannerCommunication
             {
                 // Removing the entry is the last step. Any exception here is swallowed, so the
                 // completed event has already been raised regardless.
-                instance.asyncCallDataCollection.Remove(callData.Scanner);
+                lock (instance.asyncCallDataCollection)
+                {
+                    instance.asyncCallDataCollection.Remove(callData.Scanner);
+                }
             }
             catch { }
         }

@@ -12,6 +12,7 @@ namespace NGScannerCommunication.Tests
     public class SPCIControlTests
     {
         private static readonly SPCIControl Spci = SPCIControl.Instance();
+        private const string IdNotANumber = "<attribute><id>x</id><datatype>B</datatype><value>1</value></attribute>";
 
         [Fact]
         public void GetScannerOpensAnAttachedPortAndReleaseScannerClosesIt()
@@ -68,6 +69,11 @@ namespace NGScannerCommunication.Tests
             text = Config(Attribute(1, "F", "false"), Attribute(2, "B", "200"));
             Assert.Equal(SPCIStatus.Success, Spci.ConfigureScanner(scanner, ref text, null, true));
             Assert.Equal("1 B 0; 2 B 200", Values(text));
+            Assert.Equal("1 B 0; 2 B 200; 4 A 0x00 ; 5 W 0; 7 B 9", Values(Stored(scanner)));
+
+            // An id that is not a number fails the whole configuration: nothing is sent.
+            text = Config(Attribute(2, "B", "7"), IdNotANumber);
+            Assert.Equal(SPCIStatus.FailedToConfigureScanner, Spci.ConfigureScanner(scanner, ref text, null, true));
             Assert.Equal("1 B 0; 2 B 200; 4 A 0x00 ; 5 W 0; 7 B 9", Values(Stored(scanner)));
             Spci.ReleaseScanner(scanner);
         }
@@ -126,6 +132,13 @@ namespace NGScannerCommunication.Tests
                 string text = Config(Attribute(3, "B", "1"), Attribute(7, "B", "2"), Attribute(15, "B", "3"), Attribute(42, "B", "4"));
                 Assert.True(Spci.ConfigureScannerAsync("spci 305", scanner, text, null, false, 10));
                 Assert.True(done.Wait(5000));
+                Assert.Equal(SPCIStatus.Success, completed.Status);
+
+                // An id that is not a number fails the whole configuration: nothing is sent.
+                done.Reset();
+                Assert.True(Spci.ConfigureScannerAsync("spci 305", scanner, Config(Attribute(3, "B", "9"), IdNotANumber), null, false, 10));
+                Assert.True(done.Wait(5000));
+                Assert.Equal(SPCIStatus.GenericFailure, completed.Status);
             }
             finally
             {
@@ -139,7 +152,6 @@ namespace NGScannerCommunication.Tests
                 "75 Success spci 305: 15 B 3",
                 "100 Success spci 305: 42 B 4"
             }, progress);
-            Assert.Equal(SPCIStatus.Success, completed.Status);
             Assert.Equal("3 B 1; 7 B 2; 15 B 3; 42 B 4", Values(Current(scanner)));
             Spci.ReleaseScanner(scanner);
         }
