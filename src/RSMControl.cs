@@ -854,8 +854,8 @@ namespace NGScannerCommunication
 						scanner.Firmware, scanner.DateOfManufacture, scanner.ConfigName, scanner.DateofEProgramming,
 						scanner.IsRSM2);
 					commSystemScanners.Add(commSystemScanner);
-					// A duplicate serial number in the list throws here on the worker thread.
-					scannerLut.Add(scanner.SerialNumber, scanner);
+					// Keyed by host and serial number, so the same serial on two hosts stays apart.
+					scannerLut[scanner.HostIPAddress + scanner.SerialNumber] = scanner;
 				}
 			}
 			IEnumerable<RSMScanner> scannersLimitedActivation = scanners.Where(s => s.Model.Contains("LS4278"));
@@ -865,7 +865,7 @@ namespace NGScannerCommunication
 						scanner.Firmware, scanner.DateOfManufacture, scanner.ConfigName, scanner.DateofEProgramming,
 						scanner.IsRSM2);
 				commSystemScanners.Add(commSystemScanner);
-				scannerLut.Add(scanner.SerialNumber, scanner);
+				scannerLut[scanner.HostIPAddress + scanner.SerialNumber] = scanner;
 			}
 
 
@@ -932,7 +932,7 @@ namespace NGScannerCommunication
 
 					response = args.Response;
 
-					if (!scannerLut.TryGetValue(response.Scanner.SerialNumber, out scnr))
+					if (!scannerLut.TryGetValue(response.Scanner.HostIpAddress + response.Scanner.SerialNumber, out scnr))
 					{
 						scnr = CreateRSMScanner(response.Scanner);
 					}
@@ -1001,8 +1001,8 @@ namespace NGScannerCommunication
 			string exceptions;
 			string exclusions;
 			RSMScanner scanner = callData.Scanners[0];
-			// The scanner is marked as updating before any check, so the early returns on a
-			// firmware clash or a bad file leave it in the APPL_UPDATE state.
+			// The scanner is marked as updating before any check. A firmware clash leaves that
+			// state to the running update; a bad file ends in ConfigFault.
 			scannerDataProvider.SetRSMScannerStateSync(scanner, GlobalEnumerations.RSMScannerStates.APPL_UPDATE, 500);
 
             // The scanner is matched by host, model and serial together. This must be the same key
@@ -1022,12 +1022,15 @@ namespace NGScannerCommunication
                 }
 
                 logger.Log(string.Format("Scanner [model : {0} serial: {1}] cannot be configured while firmware is being updated in the scanner", scanner.Model, scanner.SerialNumber));
+                callDataCollection.RemoveValue(callData.UserState);
 
                 return;
             }
 		
 			if (!ReadConfigurationData(callData, out attribValues, out attrBatchValue, out batchDelay, out exceptions, out exclusions))
 			{
+				scannerDataProvider.SetRSMScannerStateSync(scanner, GlobalEnumerations.RSMScannerStates.ConfigFault, 500);
+				callDataCollection.RemoveValue(callData.UserState);
 				return;
 			}
 			else
@@ -2475,6 +2478,10 @@ namespace NGScannerCommunication
 
 				return false;
 			}
+			finally
+			{
+				trupleReader.Close();
+			}
 
 			// ReadOuterXml keeps the opening attrib_list tag as it appears in the file, with any
 			// attributes. Everything up to the first '>' is replaced by a bare "<attrib_list>". If
@@ -2571,7 +2578,7 @@ namespace NGScannerCommunication
 			rsmCommMgr.RegisterHostsProgressChanged -= instance.registerHostsProgressEventDelegate;
 			rsmCommMgr.RegisterHostsCompleted -= instance.methodCompletedEventDelegate;
 
-			if (hostCallData.Cancelled)
+			if (hostCallData.CompletedEventArg.Cancelled)
 			{
 				retVal = RSMStatus.Cancelled;
 			}
@@ -2876,7 +2883,7 @@ namespace NGScannerCommunication
 							if (instance.ScannersLost != null)
 								instance.ScannersLost(instance, args);
 							
-							instance.LogAllScanners(lostScanners, operationNon);							
+							scnr.Activity = "processed";
 
 							KBData.Unregister();
 							KBData.HidData -= new HIDKBListener.hidDataEventExternalHandler(KBData_HidData);
@@ -2892,12 +2899,13 @@ namespace NGScannerCommunication
 								if (instance.ScannersLost != null)
 									instance.ScannersLost(instance, args);
 
-                                instance.LogAllScanners(lostScanners, operationNon);
+								scnr.Activity = "processed";
 							}
 						}
 					}
 
-					RSMScannerDiscoveryArgs discoveryArgs = new RSMScannerDiscoveryArgs(lostScanners.ToArray(), false);
+					// Scanners already reported one by one above are left out of this event.
+					RSMScannerDiscoveryArgs discoveryArgs = new RSMScannerDiscoveryArgs(lostScanners.FindAll(delegate(RSMScanner s) { return s.Activity != "processed"; }).ToArray(), false);
 					logger.Log(discoveryArgs);
 					if (instance.ScannersLost != null)
 						instance.ScannersLost(instance, discoveryArgs);

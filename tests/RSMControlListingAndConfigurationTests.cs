@@ -27,6 +27,7 @@ namespace NGScannerCommunication.Tests
         private readonly List<string> files = new List<string>();
         private readonly List<ProgressChangedEventArgs> progress = new List<ProgressChangedEventArgs>();
         private readonly Dictionary<object, RSMAsyncCompletedEventArgs> completed = new Dictionary<object, RSMAsyncCompletedEventArgs>();
+        private readonly Dictionary<object, Thread> workers = new Dictionary<object, Thread>();
         private int calls;
 
         public RSMControlListingAndConfigurationTests()
@@ -275,9 +276,13 @@ namespace NGScannerCommunication.Tests
         public void ConfigureScannersAsyncReportsAMissingFileBadXmlAndAnUnsupportedAttribute()
         {
             RSMScanner scanner = Listed(Attach("F"));
+            string state = NewState();
 
-            Assert.Equal(RSMStatus.FileNotFound, Configure(scanner, null, true).Status);
-            Assert.Equal(RSMStatus.XMLReaderExceptionOccurred, Configure(scanner, "<c><attrib_list><attribute>", true).Status);
+            // A failed run ends in ConfigFault, frees its userState and closes the file.
+            Assert.Equal(RSMStatus.FileNotFound, Configure(scanner, null, true, state).Status);
+            Assert.Equal(RSMStatus.XMLReaderExceptionOccurred, Configure(scanner, "<c><attrib_list><attribute>", true, state).Status);
+            Assert.Equal(new[] { State.APPL_UPDATE, State.ConfigFault, State.APPL_UPDATE, State.ConfigFault }, States(scanner));
+            File.Open(files.Last(), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 
             RSMAsyncCompletedEventArgs unsupported = Configure(scanner, "<c>" + List("1 61", "99 1") + "</c>", true);
             Assert.Equal(RSMStatus.PropertyNotSupported, unsupported.Status);
@@ -330,6 +335,7 @@ namespace NGScannerCommunication.Tests
             string first = NewState();
             ManualResetEvent held = new ManualResetEvent(false);
             ManualResetEvent release = new ManualResetEvent(false);
+            string refused = NewState();
             // Held at its last step: the stand-in is done, RSMControl still counts it as running.
             UpdateFirmwareProgressChangedEventHandler hold = (s, e) =>
             {
@@ -345,7 +351,7 @@ namespace NGScannerCommunication.Tests
                 control.UpdateScannerFirmwareAsync(first, scanner, firmware);
                 Assert.True(held.WaitOne(10000), "the download did not reach 100 %");
                 Assert.Equal(RSMStatus.FirmwareDownloadAlreadyUnderway, Download(scanner, firmware).Status);
-                Assert.Equal(RSMStatus.ConfigurationBlockedDuringFirmwareUpdate, Configure(scanner, "<c>" + List("1 81") + "</c>", true).Status);
+                Assert.Equal(RSMStatus.ConfigurationBlockedDuringFirmwareUpdate, Configure(scanner, "<c>" + List("1 81") + "</c>", true, refused).Status);
             }
             finally
             {
@@ -356,6 +362,7 @@ namespace NGScannerCommunication.Tests
             Assert.Equal(RSMStatus.Succeeded, Completed(first).Status);
             Assert.Equal(RSMStatus.Succeeded, Download(scanner, firmware).Status);
             Assert.Equal("1=11 2=12 3=13", Values(scanner));
+            Assert.Equal(RSMStatus.Succeeded, Configure(scanner, "<c>" + List("1 81") + "</c>", true, refused).Status);
         }
 
         [Fact]
@@ -405,16 +412,19 @@ namespace NGScannerCommunication.Tests
         {
             RSMScanner cordless = Listed(Attach("Q", "LS4278-" + tag));
             RSMScanner other = Listed(Attach("O", "DS8178"));
+            // The same serial number on another host is a scanner of its own.
+            Scanner remote = Attach("O", "DS8178", "127.0.0.87");
+            RSMScanner twin = new RSMScanner(remote.SerialNumber, remote.Model, remote.HostIpAddress);
             string firmware = Firmware("Q");
             Assert.Equal(RSMStatus.Succeeded, Download(cordless, firmware).Status);
 
             string state = NewState();
-            control.ActivateNewFirmwareAsync(state, new List<RSMScanner> { cordless, other });
+            control.ActivateNewFirmwareAsync(state, new List<RSMScanner> { cordless, other, twin });
             Assert.Equal(RSMStatus.Succeeded, Completed(state).Status);
 
             var activated = Progress<ActivateNewFirmwareProgressChangedEventArgs>(state);
-            Assert.Equal(new[] { other, cordless }, activated.Select(p => p.Scanner));
-            Assert.Equal(new[] { "FirmwareUnknown 50", "Succeeded 100" }, activated.Select(p => p.Status + " " + p.ProgressPercentage));
+            Assert.Equal(new[] { other, twin, cordless }, activated.Select(p => p.Scanner));
+            Assert.Equal(new[] { "FirmwareUnknown 33", "FirmwareUnknown 66", "Succeeded 100" }, activated.Select(p => p.Status + " " + p.ProgressPercentage));
             control.RefreshScanner(ref cordless);
             Assert.Equal(Path.GetFileNameWithoutExtension(firmware), cordless.Firmware);
         }
@@ -467,6 +477,7 @@ namespace NGScannerCommunication.Tests
             lock (completed)
             {
                 completed[e.UserState ?? string.Empty] = e;
+                workers[e.UserState ?? string.Empty] = Thread.CurrentThread;
                 Monitor.PulseAll(completed);
             }
         }
@@ -518,8 +529,8 @@ namespace NGScannerCommunication.Tests
             }
         }
 
-        // From the XML in a fresh temp file (null: a missing file); the library leaves its reader open.
-        private RSMAsyncCompletedEventArgs Configure(RSMScanner scanner, string xml, bool persist)
+        // From the XML in a fresh temp file (null: a missing file); waits until the run's thread has ended.
+        private RSMAsyncCompletedEventArgs Configure(RSMScanner scanner, string xml, bool persist, string state = null)
         {
             string path = Missing();
             if (xml != null)
@@ -528,9 +539,15 @@ namespace NGScannerCommunication.Tests
                 File.WriteAllText(path, xml);
             }
 
-            string state = NewState();
+            state = state ?? NewState();
+            lock (completed)
+            {
+                completed.Remove(state);
+            }
             control.ConfigureScannersAsync(state, scanner, path, persist);
-            return Completed(state);
+            RSMAsyncCompletedEventArgs done = Completed(state);
+            Assert.True(workers[state].Join(10000));
+            return done;
         }
 
         private RSMAsyncCompletedEventArgs Download(RSMScanner scanner, string path)
