@@ -882,7 +882,7 @@ namespace NGScannerCommunication
 			RSMScanner scnr;
 
 			// All scanners in the batch share one progress stream. A response for an unknown
-			// serial is reported with details rebuilt from the response.
+			// host and serial is reported with details rebuilt from the response.
 			while (!callData.Completed)
 			{
 				if (callData.IsProgEventArgListEmpty())
@@ -2407,7 +2407,7 @@ namespace NGScannerCommunication
 			XmlReader trupleReader;
 
 			// An unreadable file or path raises the ConfigureScannersCompleted event from here.
-			// The caller must only return on false and must not raise it again.
+			// On false the caller must not raise it again.
 			try
 			{
 				trupleReader = XmlReader.Create(callData.Filepath, trupleSettings);
