@@ -2401,16 +2401,16 @@ namespace NGScannerCommunication
 			exceptions = String.Empty;
 			exclusions = String.Empty;
 
-			XmlReaderSettings trupleSettings = new XmlReaderSettings();
-			trupleSettings.IgnoreWhitespace = true;
-			trupleSettings.IgnoreComments = true;
-			XmlReader trupleReader;
+			XmlReaderSettings settings = new XmlReaderSettings();
+			settings.IgnoreWhitespace = true;
+			settings.IgnoreComments = true;
+			XmlReader reader;
 
 			// An unreadable file or path raises the ConfigureScannersCompleted event from here.
 			// On false the caller must not raise it again.
 			try
 			{
-				trupleReader = XmlReader.Create(callData.Filepath, trupleSettings);
+				reader = XmlReader.Create(callData.Filepath, settings);
 			}
 			catch (Exception ex)
 			{
@@ -2432,33 +2432,33 @@ namespace NGScannerCommunication
 			{
 				// Each recognised tag overwrites its value, so when a tag repeats, the last
 				// occurrence in the file wins.
-				while (trupleReader.Read())
+				while (reader.Read())
 				{
-					if (trupleReader.IsStartElement())
+					if (reader.IsStartElement())
 					{
-						if (trupleReader.Name == TAG_NAME_ATTR_BATCH_SIZE)
+						if (reader.Name == TAG_NAME_ATTR_BATCH_SIZE)
 						{
-							attrBatchValue = trupleReader.ReadString();
+							attrBatchValue = reader.ReadString();
 						}
 
-						if (trupleReader.Name == TAG_NAME_ATTRIBUTE_LIST)
+						if (reader.Name == TAG_NAME_ATTRIBUTE_LIST)
 						{
-							attribValues = trupleReader.ReadOuterXml();
+							attribValues = reader.ReadOuterXml();
 						}
 
-						if (trupleReader.Name == TAG_NAME_ATTR_BATCH_DELAY)
+						if (reader.Name == TAG_NAME_ATTR_BATCH_DELAY)
 						{
-							batchDelay = trupleReader.ReadString();
+							batchDelay = reader.ReadString();
 						}
 
-						if (trupleReader.Name == TAG_NAME_ATTR_EXCEPTION_LIST)
+						if (reader.Name == TAG_NAME_ATTR_EXCEPTION_LIST)
 						{
-							exceptions = trupleReader.ReadString();
+							exceptions = reader.ReadString();
 						}
 
-						if (trupleReader.Name == TAG_NAME_ATTR_EXCLUTION_LIST)
+						if (reader.Name == TAG_NAME_ATTR_EXCLUTION_LIST)
 						{
-							exclusions = trupleReader.ReadString();
+							exclusions = reader.ReadString();
 						}
 					}
 				}
@@ -2480,7 +2480,7 @@ namespace NGScannerCommunication
 			}
 			finally
 			{
-				trupleReader.Close();
+				reader.Close();
 			}
 
 			// ReadOuterXml keeps the opening attrib_list tag as it appears in the file, with any
