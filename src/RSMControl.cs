@@ -1007,8 +1007,8 @@ namespace NGScannerCommunication
 
             // The scanner is matched by host, model and serial together. This must be the same key
             // UpdateFirmware adds to fwupScnrList.
-            string scannerSerial = ScnrId(scanner);
-            if (fwupScnrList.Contains(scannerSerial))
+            string strScnrId = ScnrId(scanner);
+            if (fwupScnrList.Contains(strScnrId))
             {
                 rsmStatus = RSMStatus.ConfigurationBlockedDuringFirmwareUpdate;
                 error = new Exception("Scanner cannot be configured while firmware is being updated in the scanner");
@@ -1211,12 +1211,12 @@ namespace NGScannerCommunication
 				scannerDataProvider.SetRSMScannerStateSync(scanner, GlobalEnumerations.RSMScannerStates.ConfigFault, 500);
 			}
 
-			RSMAsyncCompletedEventArgs args2 =
+			RSMAsyncCompletedEventArgs completedArgs =
 				new RSMAsyncCompletedEventArgs(rsmStatus, error, cancelled, callData.UserState);
 
-			logger.Log(args2);
+			logger.Log(completedArgs);
 			if (instance.ConfigureScannersCompleted != null)
-				instance.ConfigureScannersCompleted(instance, args2);
+				instance.ConfigureScannersCompleted(instance, completedArgs);
 
 			callData.ClearProgEventArgs();
 			callDataCollection.RemoveValue(callData.UserState);
@@ -1991,12 +1991,12 @@ namespace NGScannerCommunication
 
 					if (ConvertToScannerModels(discoveredScanners, out scnrModels))
 					{
-						GetScannerModelsProgressChangedEventArgs args2 =
+						GetScannerModelsProgressChangedEventArgs progArgs =
 							new GetScannerModelsProgressChangedEventArgs(scnrModels, hostArgs.HostIpAddress, progress, userState);
 
-						logger.Log(args2);
+						logger.Log(progArgs);
 						if (instance.GetNetworkScannerModelsProgressChanged != null)
-							instance.GetNetworkScannerModelsProgressChanged(instance, args2);
+							instance.GetNetworkScannerModelsProgressChanged(instance, progArgs);
 					}
 
 					// The job is complete when we reach 100%
@@ -2156,17 +2156,17 @@ namespace NGScannerCommunication
 					}
 
 					IScanner[] discoveredScanners = hostArgs.Results;
-					List<RSMScanner> scnrModels;
+					List<RSMScanner> foundScanners;
 
-					if (ConvertToRSMScanners(discoveredScanners, out scnrModels))
+					if (ConvertToRSMScanners(discoveredScanners, out foundScanners))
 					{
-						GetScannersProgressChangedEventArgs args2 =
-							new GetScannersProgressChangedEventArgs(scnrModels, progress, userState);
+						GetScannersProgressChangedEventArgs progArgs =
+							new GetScannersProgressChangedEventArgs(foundScanners, progress, userState);
 
 						if (instance.GetNetworkScannersProgressChanged != null)
-							instance.GetNetworkScannersProgressChanged(instance, args2);
+							instance.GetNetworkScannersProgressChanged(instance, progArgs);
 
-						instance.LogAllScanners(scnrModels, operationAssetInfo);
+						instance.LogAllScanners(foundScanners, operationAssetInfo);
 					}
 
 					// The job is complete when we reach 100%
@@ -2621,12 +2621,12 @@ namespace NGScannerCommunication
 
 				if (scnr != null)
 				{
-					string strScnrSerial = ScnrId(scnr);
+					string strScnrId = ScnrId(scnr);
 					// Any data from a scanner shows it is running again, so a firmware update
 					// marker for its key is dropped.
-					if (fwupScnrList.Contains(strScnrSerial))
+					if (fwupScnrList.Contains(strScnrId))
 					{
-						fwupScnrList.Remove(strScnrSerial);
+						fwupScnrList.Remove(strScnrId);
 					}
 				}
 
@@ -2850,10 +2850,10 @@ namespace NGScannerCommunication
 					}
 
 					instance.LogAllScanners(foundScanners, operationAssetInfo);
-					RSMScannerDiscoveryArgs args2 = new RSMScannerDiscoveryArgs(foundScanners.FindAll(delegate(RSMScanner s) { return s.Activity != "processed"; }).ToArray(), true);
-					logger.Log(args2);
+					RSMScannerDiscoveryArgs discoveryArgs = new RSMScannerDiscoveryArgs(foundScanners.FindAll(delegate(RSMScanner s) { return s.Activity != "processed"; }).ToArray(), true);
+					logger.Log(discoveryArgs);
 					if (instance.ScannersFound != null)
-						instance.ScannersFound(instance, args2);
+						instance.ScannersFound(instance, discoveryArgs);
 				}
 			}
 		}
@@ -3052,12 +3052,12 @@ namespace NGScannerCommunication
 				{
 					logger.Log(e.Message);
 					logger.Log(e.StackTrace);
-					RSMAsyncCompletedEventArgs updateFile =
+					RSMAsyncCompletedEventArgs completedArgs =
 						new RSMAsyncCompletedEventArgs(RSMStatus.FirmwareUpdateFailure, new Exception("Failed to copy firmware file to remote host", e), false, callData.UserState);
 
-					logger.Log(updateFile);
+					logger.Log(completedArgs);
 					if (instance.UpdateFirmwareCompleted != null)
-						instance.UpdateFirmwareCompleted(instance, updateFile);
+						instance.UpdateFirmwareCompleted(instance, completedArgs);
 
 					callDataCollection.RemoveValue(callData.UserState);
 
@@ -3068,21 +3068,21 @@ namespace NGScannerCommunication
             // Only one update per scanner key may run. The key is added before the update starts
             // and removed before the completed event, so a handler can immediately start another
             // update.
-            string scannerSerial = ScnrId(scanner);
-            if(fwupScnrList.Contains(scannerSerial))
+            string strScnrId = ScnrId(scanner);
+            if(fwupScnrList.Contains(strScnrId))
             {
-                RSMAsyncCompletedEventArgs updateFile =
+                RSMAsyncCompletedEventArgs completedArgs =
                     new RSMAsyncCompletedEventArgs(RSMStatus.FirmwareDownloadAlreadyUnderway, new Exception("Firmware download already in progress"), false, callData.UserState);
 
-                logger.Log(updateFile);
+                logger.Log(completedArgs);
                 if (instance.UpdateFirmwareCompleted != null)
-                    instance.UpdateFirmwareCompleted(instance, updateFile);
+                    instance.UpdateFirmwareCompleted(instance, completedArgs);
 
                 callDataCollection.RemoveValue(callData.UserState);
 
                 return;
             }
-            fwupScnrList.Add(scannerSerial);
+            fwupScnrList.Add(strScnrId);
 
 			callData.ProgressEventNotifier = new AutoResetEvent(false);
 			callData.CompletedEventNotifier = new AutoResetEvent(false);
@@ -3238,7 +3238,7 @@ namespace NGScannerCommunication
 
 			logger.Log(updateFileComplete);
 
-            fwupScnrList.Remove(scannerSerial);
+            fwupScnrList.Remove(strScnrId);
 
 			if (instance.UpdateFirmwareCompleted != null)
 				instance.UpdateFirmwareCompleted(instance, updateFileComplete);
@@ -3675,7 +3675,7 @@ namespace NGScannerCommunication
 		/// </summary>
 		public RSMStatus UpdateTopology(ref RSMScanner TargetScanner)
 		{
-			RSMScanner newTarget = TargetScanner.Clone();
+			RSMScanner originalTarget = TargetScanner.Clone();
 			try
 			{
 				Scanner commScanner = CreateCommRSMScanner(TargetScanner);
@@ -3690,7 +3690,7 @@ namespace NGScannerCommunication
 			}
 			catch (Exception)
 			{
-				TargetScanner = newTarget;
+				TargetScanner = originalTarget;
 				return RSMStatus.UnknownErrorOccurred;
 			}
 		}
