@@ -249,9 +249,9 @@ namespace NGScannerCommunication
             do
             {
                 foreach (int keyVal in eventHIDTypes)
-                {//press has happened as s = 1 or -32767 
-                    int s = GetAsyncKeyState(keyVal);
-                    if (s == 1 || s == -32767)
+                {//press has happened as keyState = 1 or -32767 
+                    int keyState = GetAsyncKeyState(keyVal);
+                    if (keyState == 1 || keyState == -32767)
                     {
                         if (keyEvntFound == false)//if this is not a NG application, we dont care related data,skip this code
                         {
@@ -263,18 +263,18 @@ namespace NGScannerCommunication
                         
                         // Modifiers are recorded before the key, so the decoder applies them to
                         // it.
-                        int shortCheck;
-                        shortCheck = GetAsyncKeyState((int)Keys.ShiftKey);
-                        if (shortCheck == 1 || shortCheck == -32767)
+                        int modifierState;
+                        modifierState = GetAsyncKeyState((int)Keys.ShiftKey);
+                        if (modifierState == 1 || modifierState == -32767)
                         {
                             hidEventsData.Add((int)Keys.ShiftKey);
                         }
-                        shortCheck = GetAsyncKeyState((int)Keys.ControlKey);
-                        if (shortCheck == 1 || shortCheck == -32767)
+                        modifierState = GetAsyncKeyState((int)Keys.ControlKey);
+                        if (modifierState == 1 || modifierState == -32767)
                             hidEventsData.Add((int)Keys.ControlKey);
 
-                        shortCheck = GetAsyncKeyState((int)Keys.Menu);
-                        if (shortCheck == 1 || shortCheck == -32767)
+                        modifierState = GetAsyncKeyState((int)Keys.Menu);
+                        if (modifierState == 1 || modifierState == -32767)
                             hidEventsData.Add((int)Keys.Menu);
 
                         hidEventsData.Add(keyVal);//the keyval 
