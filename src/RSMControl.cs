@@ -474,9 +474,8 @@ namespace NGScannerCommunication
 		public RSMStatus GetRSMDriverProviderVersion(IPAddress hostIpAddress, out string version)
 		{
 			var status = rsmCommMgr.GetRSMDriverProviderVersion(hostIpAddress, out version);
-			RSMStatus retStatus = FindRSMStatus(status);
 
-			return retStatus;
+			return FindRSMStatus(status);
 		}
 
 		public RSMStatus GetScannerAttributes(RSMScanner scanner, string attribList, out string attribValues)
@@ -1381,16 +1380,14 @@ namespace NGScannerCommunication
 				}
 			}
 
-			List<ScannerModel> tempScannerModels = new List<ScannerModel>(scannerModelLookup.Count);
+			scannerModels = new List<ScannerModel>(scannerModelLookup.Count);
 
 			foreach (ScannerModel curModel in scannerModelLookup.Values)
 			{
-				tempScannerModels.Add(curModel);
+				scannerModels.Add(curModel);
 			}
 
-			scannerModels = tempScannerModels;
-
-			if (tempScannerModels.Count == 0)
+			if (scannerModels.Count == 0)
 			{
 				scannersFound = false;
 			}
@@ -2416,10 +2413,8 @@ namespace NGScannerCommunication
 			{
 				logger.Log(ex.Message);
 				logger.Log(ex.StackTrace);
-				RSMStatus status = RSMStatus.FileNotFound;
-				Exception error = ex;
 				RSMAsyncCompletedEventArgs completedArgs =
-					new RSMAsyncCompletedEventArgs(status, error, false, callData.UserState);
+					new RSMAsyncCompletedEventArgs(RSMStatus.FileNotFound, ex, false, callData.UserState);
 
 				logger.Log(completedArgs);
 				if (instance.ConfigureScannersCompleted != null)
@@ -2467,10 +2462,8 @@ namespace NGScannerCommunication
 			{
 				logger.Log(ex.Message);
 				logger.Log(ex.StackTrace);
-				RSMStatus status = RSMStatus.XMLReaderExceptionOccurred;
-				Exception error = ex;
 				RSMAsyncCompletedEventArgs completedArgs =
-					new RSMAsyncCompletedEventArgs(status, error, false, callData.UserState);
+					new RSMAsyncCompletedEventArgs(RSMStatus.XMLReaderExceptionOccurred, ex, false, callData.UserState);
 
 				logger.Log(completedArgs);
 				if (instance.ConfigureScannersCompleted != null)
@@ -2607,9 +2600,7 @@ namespace NGScannerCommunication
 
 		private static void RSMCommBarcodeDataEvent(object sender, BarcodeDataArgs e)
 		{
-			IScanner rawScnr = e.Scanner;
-
-			if (rawScnr != null)
+			if (e.Scanner != null)
 			{
 				RSMScanner scnr = CreateRSMScanner(e.Scanner);
 				// A scanner reporting no serial number is replaced by the entry the user selected
@@ -3161,7 +3152,7 @@ namespace NGScannerCommunication
 						TimeSpan timeTaken = DateTime.Now.Subtract(timeStamp);
 						// The remaining time is extrapolated linearly. For example, 30 s elapsed
 						// at 25% gives 30 / 25 * 75 = 90 s remaining.
-						TimeSpan timeRemaining = TimeSpan.FromSeconds((timeTaken.TotalSeconds / (double)progress) * (COMPLETED_PERCENTAGE - progress));
+						TimeSpan timeRemaining = TimeSpan.FromSeconds((timeTaken.TotalSeconds / progress) * (COMPLETED_PERCENTAGE - progress));
 						UpdateFirmwareProgressChangedEventArgs progArgs =
 							new UpdateFirmwareProgressChangedEventArgs(scanner, progress, callData.UserState, timeTaken, timeRemaining);
 
